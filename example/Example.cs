@@ -10,9 +10,9 @@ public static class Example
 		ScriptFocusLockInfo info = new ScriptFocusLockInfo();
 		Console.WriteLine("isLicensed: " + info.isLicensed);
 		Console.WriteLine("InterfaceVersionNumber: " + info.InterfaceVersionNumber);
-		uint instance;
+		uint instance = 0;
 		bool numbered = args.Length > 0 && uint.TryParse(args[0], out instance);
-		object focusLock = numbered ? new ScriptFocusLock.ScriptFocusLock(uint.Parse(args[0])) : new ScriptFocusLock.ScriptFocusLock();
+		object focusLock = numbered ? new ScriptFocusLock.ScriptFocusLock(instance) : new ScriptFocusLock.ScriptFocusLock();
 		for (int i = numbered ? 1 : 0; i < args.Length; i++)
 		{
 			try
