@@ -25,27 +25,22 @@ public class InstallerTests
 		InstallerCA installer = new InstallerCA();
 		Hashtable state = new Hashtable();
 		installer.Install(state);
-		Assert.Equal(Expected("/codebase"), Records(2));
+		AssertRecords("/codebase");
 		File.Delete(log);
 		installer.Uninstall(state);
-		Assert.Equal(Expected("/unregister"), Records(2));
-	}
-
-	string[] Expected(string option)
-	{
-		string target = " " + option + " " + typeof(InstallerCA).Assembly.Location;
-		return Environment.Is64BitOperatingSystem
-			? new[] { "Framework regasm" + target, "Framework64 regasm" + target }
-			: new[] { "Framework regasm" + target };
+		AssertRecords("/unregister");
 	}
 
 	/// <summary>
 	/// The tools run on their own, so this waits up to 10 s for them to write.
 	/// </summary>
-	string[] Records(int count)
+	void AssertRecords(string option)
 	{
-		if (!Environment.Is64BitOperatingSystem) { count = 1; }
-		for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < count); i++) { Thread.Sleep(100); }
-		return File.ReadAllLines(log).OrderBy(line => line).ToArray();
+		string target = " " + option + " " + typeof(InstallerCA).Assembly.Location;
+		string[] expected = Environment.Is64BitOperatingSystem
+			? new[] { "Framework regasm" + target, "Framework64 regasm" + target }
+			: new[] { "Framework regasm" + target };
+		for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < expected.Length); i++) { Thread.Sleep(100); }
+		Assert.Equal(expected, File.ReadAllLines(log).OrderBy(line => line).ToArray());
 	}
 }
