@@ -89,7 +89,7 @@ namespace ScriptFocusLock
 	[Guid("cb82db72-34ed-4526-980f-14c2d20f6f9e")]
 	public class ScriptFocusLock : IScriptFocusLock
 	{
-		private object LockObject = new object();
+		private static object LockObject = new object();
 		internal static string host = "127.0.0.121";
 		internal static uint port = 9478;
 		static RedCorona.Net.ClientInfo ClientConnection;
@@ -103,7 +103,7 @@ namespace ScriptFocusLock
 		static bool _isConnected = false;
 		static bool _isLockAvailable = false;
 		static bool _isLockRunning = false;
-		uint transactionId = 0;
+		static uint transactionId = 0;
 
 		public ScriptFocusLock()
 		{
@@ -133,6 +133,7 @@ namespace ScriptFocusLock
 		{
 
 			// Each instance listens on the base port plus its target, e.g. target 1 uses 9479.
+			if (ClientConnection != null) { ClientConnection.Close(); }
 			ClientConnection = new RedCorona.Net.ClientInfo(RedCorona.Net.Sockets.CreateTCPSocket(host, Convert.ToInt32(port + InstanceTarget)), false);
 			ClientConnection.MessageType = MessageType.SingleMessage;
 			ClientConnection.OnRead += new ConnectionRead(Read);
@@ -206,7 +207,7 @@ namespace ScriptFocusLock
 		private static void Read(RedCorona.Net.ClientInfo ci, string message)
 		{
 			CommunicationObjects.CommObj dsr_message = CommunicationObjects.Serializer.DeSerializeObject<CommunicationObjects.CommObj>(message);
-			ParseMessage(ci, dsr_message);
+			lock (pendingTransactions) { ParseMessage(ci, dsr_message); }
 		}
 		private static void startFocusLockServer(uint InstanceTarget)
 		{
@@ -214,8 +215,8 @@ namespace ScriptFocusLock
 			{
 				try
 				{
-					string myExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-					myExePath += "\\FocusLock.exe";
+					string myExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+					myExePath = Path.Combine(myExePath, "FocusLock.exe");
 					System.Diagnostics.Process foo = new System.Diagnostics.Process();
 					foo.StartInfo.FileName = myExePath;
 					foo.Start();
@@ -239,34 +240,39 @@ namespace ScriptFocusLock
 		/// </summary>
 		private static bool timerLock(uint transactionId, int timeout = 500 )
 		{
-			int counter = 0;
-			while (pendingTransactions.Contains(transactionId) & counter < timeout)
+			lock (pendingTransactions)
 			{
-				if (ErrorMessages.ContainsKey(transactionId))
+				int counter = 0;
+				while (pendingTransactions.Contains(transactionId) & counter < timeout)
 				{
-					CommunicationObjects.CommObj tmpMsg = ErrorMessages.GetValue(transactionId) as CommunicationObjects.CommObj;
-					// Both entries are cleared before throwing, so a later wait on the same id
-					// finds nothing left over.
-					pendingTransactions.Remove(transactionId);
-					ErrorMessages.RemoveValue(transactionId);
-					throw new Exception((string)((object[])tmpMsg.Command.Payload)[0]);
+					if (ErrorMessages.ContainsKey(transactionId))
+					{
+						CommunicationObjects.CommObj tmpMsg = ErrorMessages.GetValue(transactionId) as CommunicationObjects.CommObj;
+						// Both entries are cleared before throwing, so a later wait on the same id
+						// finds nothing left over.
+						pendingTransactions.Remove(transactionId);
+						ErrorMessages.RemoveValue(transactionId);
+						throw new Exception((string)((object[])tmpMsg.Command.Payload)[0]);
+					}
+					counter++;
+					// Waiting releases the lock, so the receive thread can record the reply.
+					Monitor.Wait(pendingTransactions, 10);
 				}
-				counter++;
-				Thread.Sleep(10);
+				// Still pending after the last poll means no reply arrived in time.
+				if (pendingTransactions.Contains(transactionId)) { throw new TimeoutException(); }
+				return true;
 			}
-			// Still pending after the last poll means no reply arrived in time.
-			if (pendingTransactions.Contains(transactionId)) { throw new TimeoutException(); }
-			return true;
 		}
 		private uint SendCommand(string command, object[] payload)
 		{
 			lock (LockObject)
 			{
-				// Ids start at 1 for each instance and increase by one per command.
+				// Ids start at 1 in the process and increase by one per command, so objects that
+				// share the connection never wait on the same id.
 				transactionId++;
 				// The id is registered before sending, so a fast reply read on the receive thread
 				// finds it to remove.
-				pendingTransactions.Add(transactionId);
+				lock (pendingTransactions) { pendingTransactions.Add(transactionId); }
 				CommunicationObjects.CommObj messageObj = new CommunicationObjects.CommObj();
 				messageObj.TransactionID = transactionId;
 				messageObj.Command.CommandStr = command;

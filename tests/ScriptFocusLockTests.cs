@@ -49,6 +49,15 @@ public class ScriptFocusLockTests : IDisposable
 	}
 
 	[Fact]
+	public void StartsFocusLockBesideTheLibrary()
+	{
+		// One instance runs, so instance 1 is started from the library's folder and takes the next port.
+		string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/FocusLock/bin/Debug/net48/FocusLock.exe");
+		File.Copy(exe, Path.Combine(Path.GetDirectoryName(typeof(ScriptFocusLockInfo).Assembly.Location), "FocusLock.exe"), true);
+		new ScriptFocusLock.ScriptFocusLock(1).CloseFocusLock();
+	}
+
+	[Fact]
 	public void ErrorAndTimeout()
 	{
 		ScriptFocusLock.ScriptFocusLock focusLock = new ScriptFocusLock.ScriptFocusLock(0);

@@ -46,7 +46,6 @@ namespace FocusLock
 			while (true)
 			{
 				TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.121"), port);
-				listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 				try
 				{
 					listener.Start();

@@ -68,5 +68,10 @@ namespace RedCorona.Net
 		{
 			socket.Send(Encoding.UTF8.GetBytes(text));
 		}
+
+		public void Close()
+		{
+			socket.Close();
+		}
 	}
 }
