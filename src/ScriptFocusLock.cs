@@ -39,8 +39,8 @@ namespace ScriptFocusLock
 		#endregion
 		private static string root = Environment.ExpandEnvironmentVariables("%systemroot%"); //root folder where the regasm.exe file is located 
 
-		private string base32 = root + @"\Microsoft.NET\Framework\v4.0.30319\regasm.exe"; // path to regasm 32 bit
-		private string base64 = root + @"\Microsoft.NET\Framework64\v4.0.30319\regasm.exe"; // path to regasm 64 bit
+		private string regasm32 = root + @"\Microsoft.NET\Framework\v4.0.30319\regasm.exe"; // path to regasm 32 bit
+		private string regasm64 = root + @"\Microsoft.NET\Framework64\v4.0.30319\regasm.exe"; // path to regasm 64 bit
 		private string install = " /codebase "; // command to install the component
 		private string uninstall = " /unregister "; // To unregister the component
 		/// <summary>
@@ -55,12 +55,12 @@ namespace ScriptFocusLock
 			// hosts can create the component.
 			if (Environment.Is64BitOperatingSystem) // to do the registration
 			{
-				System.Diagnostics.Process.Start(base32, install + target); // register component on 32 bit
-				System.Diagnostics.Process.Start(base64, install + target); // register component on 64 bit
+				System.Diagnostics.Process.Start(regasm32, install + target); // register component on 32 bit
+				System.Diagnostics.Process.Start(regasm64, install + target); // register component on 64 bit
 			}
 			else
 			{
-				System.Diagnostics.Process.Start(base32, install + target); // register component on 32 bit
+				System.Diagnostics.Process.Start(regasm32, install + target); // register component on 32 bit
 			}
 		}
 
@@ -68,15 +68,15 @@ namespace ScriptFocusLock
 		{
 			if (Environment.Is64BitOperatingSystem)
 			{
-				System.Diagnostics.Process.Start(base64, uninstall + target); // to unregister the component
-				System.Diagnostics.Process.Start(base32, uninstall + target); // to unregister the component
+				System.Diagnostics.Process.Start(regasm64, uninstall + target); // to unregister the component
+				System.Diagnostics.Process.Start(regasm32, uninstall + target); // to unregister the component
 				// Process.Start does not wait for regasm to finish, so this pause gives
 				// unregistration time before the base uninstall runs.
 				System.Threading.Thread.Sleep(4000);
 			}
 			else
 			{
-				System.Diagnostics.Process.Start(base32, uninstall + target); // to unregister the component
+				System.Diagnostics.Process.Start(regasm32, uninstall + target); // to unregister the component
 				System.Threading.Thread.Sleep(4000);
 			}
 			base.Uninstall(savedState); // calls base uninstall()
