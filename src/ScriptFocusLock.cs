@@ -215,11 +215,11 @@ namespace ScriptFocusLock
 			{
 				try
 				{
-					string myExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-					myExePath = Path.Combine(myExePath, "FocusLock.exe");
-					System.Diagnostics.Process foo = new System.Diagnostics.Process();
-					foo.StartInfo.FileName = myExePath;
-					foo.Start();
+					string focusLockPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+					focusLockPath = Path.Combine(focusLockPath, "FocusLock.exe");
+					System.Diagnostics.Process focusLockProcess = new System.Diagnostics.Process();
+					focusLockProcess.StartInfo.FileName = focusLockPath;
+					focusLockProcess.Start();
 					// Gives the started application time to begin listening before the client
 					// connects.
 					Thread.Sleep(5000);
