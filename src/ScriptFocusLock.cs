@@ -143,11 +143,9 @@ namespace ScriptFocusLock
 		}
 		private static bool InstanceIsRunning(uint InstanceTarget)
 		{
-			bool returnval;
 			// Target numbering starts at 0, so target 1 counts as running only when at least two
 			// instances exist.
-			returnval = (CommunicationObjects.RunningInstances.NumberOfRunningInstances() >= (InstanceTarget+1));
-			return returnval;
+			return CommunicationObjects.RunningInstances.NumberOfRunningInstances() >= (InstanceTarget+1);
 		}
 
 		private static void ParseMessage(ClientInfo ci, CommunicationObjects.CommObj messageObj)
@@ -247,7 +245,7 @@ namespace ScriptFocusLock
 				{
 					if (ErrorMessages.ContainsKey(transactionId))
 					{
-						CommunicationObjects.CommObj tmpMsg = ErrorMessages.GetValue(transactionId) as CommunicationObjects.CommObj;
+						CommunicationObjects.CommObj tmpMsg = ErrorMessages.GetValue(transactionId);
 						// Both entries are cleared before throwing, so a later wait on the same id
 						// finds nothing left over.
 						pendingTransactions.Remove(transactionId);
